@@ -13,6 +13,8 @@ public class GameSettings
     public string Language { get; set; } = "ru";
     /// <summary>Код языка игры (формат Minecraft, например ru_ru).</summary>
     public string GameLanguage { get; set; } = "ru_ru";
+    /// <summary>Ник в игре; пустой — берётся ник авторизации.</summary>
+    public string Nickname { get; set; } = "";
 }
 
 public static class SettingsStore
