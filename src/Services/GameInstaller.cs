@@ -23,6 +23,13 @@ public static class GameInstaller
     public const string AssetIndexId = "17";
     static readonly JsonDocumentOptions DocOpts = new() { AllowTrailingCommas = true };
 
+    /// <summary>
+    /// Read once, like ApiClient.DefaultBaseUrl: when set, replaces the scheme and host of the fixed
+    /// download addresses (paths unchanged).
+    /// </summary>
+    static readonly string? MirrorUrl = Environment.GetEnvironmentVariable("PRIRADEX_MIRROR_URL");
+    internal static string Mirror(string url) => MirrorUrl == null ? url : MirrorUrl.TrimEnd('/') + new Uri(url).PathAndQuery;
+
     public static bool IsInstalled(string gameDir)
     {
         string libs = Path.Combine(gameDir, "libraries");
@@ -74,7 +81,7 @@ public static class GameInstaller
 
         // 1) manifest de versiones
         progress?.Report((Translations.T("StageManifest"), null));
-        string manifestJson = await http.GetStringAsync("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json");
+        string manifestJson = await http.GetStringAsync(Mirror("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json"));
         string versionUrl;
         using (var doc = JsonDocument.Parse(manifestJson, DocOpts))
         {
@@ -135,7 +142,7 @@ public static class GameInstaller
                 string objPath = Path.Combine(gameDir, "assets", "objects", hash.Substring(0, 2), hash);
                 if (!File.Exists(objPath))
                 {
-                    string url = $"https://resources.download.minecraft.net/{hash.Substring(0, 2)}/{hash}";
+                    string url = Mirror($"https://resources.download.minecraft.net/{hash.Substring(0, 2)}/{hash}");
                     await DownloadAsync(http, url, objPath);
                 }
                 n++;
@@ -157,7 +164,7 @@ public static class GameInstaller
             string neoInstaller = Path.Combine(gameDir, "neoforge-installer.jar");
             if (!File.Exists(neoInstaller))
                 await DownloadAsync(http,
-                    $"https://maven.neoforged.net/releases/net/neoforged/neoforge/{NeoForgeVersion}/neoforge-{NeoForgeVersion}-installer.jar",
+                    Mirror($"https://maven.neoforged.net/releases/net/neoforged/neoforge/{NeoForgeVersion}/neoforge-{NeoForgeVersion}-installer.jar"),
                     neoInstaller);
 
             string javaExe = await JavaRuntime.EnsureAsync(gameDir, progress);
@@ -290,7 +297,8 @@ public static class GameInstaller
             if (action == "allow" && osOk) return true;
             if (action == "disallow" && osOk) return false;
         }
-        return true;
+        // Rules that name only other systems leave the library out.
+        return false;
     }
 
     static string GetOs() => OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "osx" : "linux";

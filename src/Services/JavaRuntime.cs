@@ -98,7 +98,7 @@ public static class JavaRuntime
                : OperatingSystem.IsWindows() ? "windows" : "linux";
         var arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "aarch64" : "x64";
 
-        var url = $"https://api.adoptium.net/v3/binary/latest/21/ga/{os}/{arch}/jre/hotspot/normal/eclipse";
+        var url = GameInstaller.Mirror($"https://api.adoptium.net/v3/binary/latest/21/ga/{os}/{arch}/jre/hotspot/normal/eclipse");
 
         var dir = BundleDir(gameDir);
         Directory.CreateDirectory(dir);
