@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace ValnoZo.Services;
 
 // Язык интерфейса лаунчера: русский/английский. Получатели подписываются на PropertyChanged,
-// событие "Item[]" означает «сменился язык, перечитайте все ключи» индексатора [ключ].
+// событие "Item" означает «сменился язык, перечитайте все ключи» индексатора [ключ].
 public sealed class Translations : INotifyPropertyChanged
 {
     /// <summary>
@@ -27,10 +27,10 @@ public sealed class Translations : INotifyPropertyChanged
             // case-sensitively, so "RU" or "de" becomes "ru". A null value throws from
             // ContainsKey.
             _language = All.ContainsKey(value) ? value : "ru";
-            // "Item[]" is the property name that indexer bindings watch, so every bound [key] text
+            // "Item" is the property name that indexer bindings watch, so every bound [key] text
             // is re-read. _language is assigned before either event, so handlers calling T already
             // get the new language.
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item"));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Language)));
         }
     }

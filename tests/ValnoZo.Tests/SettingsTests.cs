@@ -1,6 +1,9 @@
-using System.ComponentModel;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using ValnoZo.Services;
 using ValnoZo.ViewModels;
+using ValnoZo.Views;
 
 namespace ValnoZo.Tests;
 
@@ -26,20 +29,24 @@ public class SettingsTests
         Assert.Equal(("Alex", 6.0, 1), (again.Nickname, again.MemoryGb, again.GameLanguageIndex));
     }
 
-    [Fact]
-    public void Interface_language_switches_at_once_and_is_saved()
+    [AvaloniaFact]
+    public void Interface_language_switches_every_shown_text_at_once_and_is_saved()
     {
         TestSetup.Settings(_ => { });
         Translations.Instance.Language = "ru";
-        var changed = new List<string?>();
-        PropertyChangedEventHandler onChange = (_, e) => changed.Add(e.PropertyName);
-        Translations.Instance.PropertyChanged += onChange;
+        var vm = new MainViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.NavigateCommand.Execute("Settings");
+        window.UpdateLayout();
+        var settingsNav = window.GetVisualDescendants().OfType<RadioButton>().Last();
+        Assert.Equal("Настройки", settingsNav.Content);
 
-        new SettingsViewModel { LanguageIndex = 1 };
-        Translations.Instance.PropertyChanged -= onChange;
-        Assert.Equal("Settings", Translations.T("NavSettings"));
-        Assert.Contains("Item[]", changed);
+        ((SettingsViewModel)vm.CurrentPage).LanguageIndex = 1;
+        Assert.Equal("Settings", settingsNav.Content);
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Install and launch options");
         Assert.Equal("en", SettingsStore.Load().Language);
+        window.Close();
         Translations.Instance.Language = "ru";
     }
 
