@@ -29,6 +29,10 @@ public class StartTests
         // Never started, and closing the windows later must not shut the test application down.
         var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
-        return lifetime.MainWindow;
+        // Shown and closed, so a sign-in window left unshown keeps no radio group for later ones.
+        var window = lifetime.MainWindow!;
+        window.Show();
+        window.Close();
+        return window;
     }
 }
