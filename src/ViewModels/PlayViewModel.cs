@@ -67,7 +67,7 @@ public partial class PlayViewModel : ViewModelBase
         {
             try { await GameInstaller.EnsureModsAsync(s.GamePath, null); }
             catch { SetState("PlayModsWarn"); }
-            var nick = s.Nickname.Length > 0 ? s.Nickname : AuthStore.Nickname ?? "";
+            var nick = SettingsViewModel.GameNickname(s);
             // Start waits for Java synchronously, so it runs off the UI thread.
             using var game = await Task.Run(() =>
                 GameLauncher.Start(s.GamePath, nick, s.RamMb, s.GameLanguage, AuthStore.Token, AuthStore.Nickname));

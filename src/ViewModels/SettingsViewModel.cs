@@ -13,9 +13,12 @@ public partial class SettingsViewModel : ViewModelBase
 
     public SettingsViewModel()
     {
-        if (_s.Nickname.Length == 0) _s.Nickname = AuthStore.Nickname ?? "";
+        _s.Nickname = GameNickname(_s);
         _isInstalled = GameInstaller.IsInstalled(_s.GamePath);
     }
+
+    /// <summary>Ник в игре: из настроек, а пока он пуст — ник авторизации.</summary>
+    public static string GameNickname(GameSettings s) => s.Nickname.Length > 0 ? s.Nickname : AuthStore.Nickname ?? "";
 
     public string[] GameLanguages { get; } = ["ru_ru", "en_us"];
     public string[] Languages { get; } = ["ru", "en"];

@@ -24,7 +24,6 @@ public static class TestSetup
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static string Home => Environment.GetEnvironmentVariable("HOME")!;
-    public static string SettingsFile => Path.Combine(Home, ".priradexland", "settings.json");
     public static string AuthFile => Path.Combine(Home, ".priradexland", "auth.json");
 
     public static string NewDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "valnozo-" + Guid.NewGuid().ToString("N"))).FullName;
