@@ -76,7 +76,7 @@ public static class GameInstaller
         Directory.CreateDirectory(Path.Combine(gameDir, "assets"));
         Directory.CreateDirectory(Path.Combine(gameDir, "natives"));
 
-        var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("priradexland-launcher/1.0");
 
         // 1) manifest de versiones
@@ -101,7 +101,7 @@ public static class GameInstaller
         if (!File.Exists(versionJsonPath))
             await DownloadAsync(http, versionUrl, versionJsonPath);
         string jsonText = await File.ReadAllTextAsync(versionJsonPath);
-        var versionDoc = JsonDocument.Parse(jsonText, DocOpts);
+        using var versionDoc = JsonDocument.Parse(jsonText, DocOpts);
         if (!File.Exists(versionJarPath))
             await DownloadAsync(http, versionDoc.RootElement.GetProperty("downloads").GetProperty("client").GetProperty("url").GetString()!, versionJarPath);
 
@@ -217,7 +217,7 @@ public static class GameInstaller
         string modsDir = Path.Combine(gameDir, "mods");
         Directory.CreateDirectory(modsDir);
 
-        var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("priradexland-launcher/1.0");
 
         var wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -238,8 +238,8 @@ public static class GameInstaller
             if (!File.Exists(dest))
             {
                 await DownloadAsync(http, api.BaseUrl + "/" + m.File, dest);
+                downloaded++;
             }
-            downloaded++;
         }
         progress?.Report((Translations.T("StageModsProgress", mods.Count, mods.Count, ""), 1));
         return downloaded;
@@ -287,18 +287,18 @@ public static class GameInstaller
     static bool RulesOk(JsonElement lib, string os, string arch)
     {
         if (!lib.TryGetProperty("rules", out var rules)) return true;
+        bool allowed = false;
         foreach (var rule in rules.EnumerateArray())
         {
             string action = rule.GetProperty("action").GetString() ?? "allow";
-            if (!rule.TryGetProperty("os", out var osR)) return action == "allow";
+            if (!rule.TryGetProperty("os", out var osR)) { allowed = action == "allow"; continue; }
             string? osName = osR.TryGetProperty("name", out var n) ? n.GetString() : null;
             string? osArch = osR.TryGetProperty("arch", out var a) ? a.GetString() : null;
             bool osOk = (osName == null || osName == os) && (osArch == null || osArch == arch);
-            if (action == "allow" && osOk) return true;
-            if (action == "disallow" && osOk) return false;
+            if (osOk) allowed = action == "allow";
         }
-        // Rules that name only other systems leave the library out.
-        return false;
+        // The last rule that matches decides; rules that name only other systems leave the library out.
+        return allowed;
     }
 
     static string GetOs() => OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "osx" : "linux";

@@ -198,9 +198,11 @@ public static class JavaRuntime
         psi.ArgumentList.Add("-C");
         psi.ArgumentList.Add(destDir);
         using var p = Process.Start(psi)!;
-        // Stderr is only read after exit, on failure, for the error message.
+        // Stderr is read before waiting so tar's warnings cannot fill the pipe and stall it;
+        // on failure it is the error message.
+        var err = p.StandardError.ReadToEnd();
         p.WaitForExit();
         if (p.ExitCode != 0)
-            throw new Exception(Translations.T("ErrJavaExtract") + ": " + p.StandardError.ReadToEnd());
+            throw new Exception(Translations.T("ErrJavaExtract") + ": " + err);
     }
 }

@@ -51,6 +51,23 @@ public class InstallTests
     }
 
     [Fact]
+    public void Java_archive_extraction_finishes_when_tar_writes_many_warnings()
+    {
+        // A runtime repacked on macOS carries an xattr keyword that GNU tar warns about once per file.
+        var dir = TestSetup.NewDir();
+        var archive = Path.Combine(dir, "jre.tar.gz");
+        using (var gz = new System.IO.Compression.GZipStream(File.Create(archive), System.IO.Compression.CompressionLevel.Fastest))
+        using (var tar = new System.Formats.Tar.TarWriter(gz))
+            for (int i = 0; i < 2000; i++)
+                tar.WriteEntry(new System.Formats.Tar.PaxTarEntry(System.Formats.Tar.TarEntryType.RegularFile, $"jdk-21-jre/lib/f{i}",
+                    new Dictionary<string, string> { ["LIBARCHIVE.xattr.com.apple.quarantine"] = "0081;00000000;Safari;" }));
+
+        var extract = typeof(JavaRuntime).GetMethod("ExtractTarGz", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Assert.True(Task.Run(() => extract.Invoke(null, [archive, dir])).Wait(TimeSpan.FromMinutes(1)));
+        Assert.Equal(2000, Directory.GetFiles(Path.Combine(dir, "jdk-21-jre", "lib")).Length);
+    }
+
+    [Fact]
     public async Task Mods_folder_is_made_equal_to_the_manifest()
     {
         var dir = TestSetup.NewDir();
