@@ -51,7 +51,7 @@ public class InstallTests
     }
 
     [Fact]
-    public void Java_archive_extraction_finishes_when_tar_writes_many_warnings()
+    public async Task Java_archive_extraction_finishes_when_tar_writes_many_warnings()
     {
         // A runtime repacked on macOS carries an xattr keyword that GNU tar warns about once per file.
         var dir = TestSetup.NewDir();
@@ -63,7 +63,7 @@ public class InstallTests
                     new Dictionary<string, string> { ["LIBARCHIVE.xattr.com.apple.quarantine"] = "0081;00000000;Safari;" }));
 
         var extract = typeof(JavaRuntime).GetMethod("ExtractTarGz", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-        Assert.True(Task.Run(() => extract.Invoke(null, [archive, dir])).Wait(TimeSpan.FromMinutes(1)));
+        await Task.Run(() => extract.Invoke(null, [archive, dir])).WaitAsync(TimeSpan.FromMinutes(1));
         Assert.Equal(2000, Directory.GetFiles(Path.Combine(dir, "jdk-21-jre", "lib")).Length);
     }
 
