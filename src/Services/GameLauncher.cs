@@ -47,7 +47,7 @@ public static class GameLauncher
         {
             var path = Path.Combine(libsDir, grp.Replace('.', '/'), art, ver, file);
             if (!File.Exists(path))
-                throw new Exception(Translations.T("ErrMissingLib", new object[] { file }));
+                throw new Exception(Translations.T("ErrMissingLib", file));
             return path;
         }
 
@@ -95,7 +95,7 @@ public static class GameLauncher
 
             "-Dminecraft.launcher.brand=priradexland",
             "-Dminecraft.launcher.version=2.1.1376-1.21.1",
-            $"-Dminecraft.client.jar={Path.Combine(gameDir, "versions", "1.21.1", "1.21.1.jar")}",
+            $"-Dminecraft.client.jar={Path.Combine(gameDir, "versions", GameInstaller.McVersion, $"{GameInstaller.McVersion}.jar")}",
 
             "-Dminecraft.api.auth.host=https://authserver.mojang.com/",
             "-Dminecraft.api.account.host=https://api.mojang.com/",
@@ -104,13 +104,13 @@ public static class GameLauncher
             "-Dminecraft.services.env=PROD",
 
             "-Djava.net.preferIPv6Addresses=system",
-            "-DignoreList=client-extra,neoforge-21.1.248.jar",
+            $"-DignoreList=client-extra,neoforge-{GameInstaller.NeoForgeVersion}.jar",
             $"-DlibraryDirectory={libsDir}",
             $"-DlegacyClassPath.file={GameInstaller.ClasspathFile(gameDir)}",
-            "-Dfml.mcVersion=1.21.1",
-            "-Dfml.neoForgeVersion=21.1.248",
+            $"-Dfml.mcVersion={GameInstaller.McVersion}",
+            $"-Dfml.neoForgeVersion={GameInstaller.NeoForgeVersion}",
             "-Dfml.neoForgeGroup=net.neoforged",
-            "-Dfml.mcpVersion=20240808.144430",
+            $"-Dfml.mcpVersion={GameInstaller.NeoFormVersion}",
             "-Dfml.mcGroup=net.minecraft",
             $"-Dfml.mcNativesDirectory={nativesDir}",
             "-Dfml.versionCheckerAllowed=false",
@@ -124,17 +124,17 @@ public static class GameLauncher
             "cpw.mods.bootstraplauncher.BootstrapLauncher",
 
             "--launchTarget", "forgeclient",
-            "--version", "neoforge-21.1.248",
-            "--fml.forgeVersion", "21.1.248",
-            "--fml.fmlVersion", "4.0.43",
-            "--fml.mcVersion", "1.21.1",
-            "--fml.neoForgeVersion", "21.1.248",
-            "--fml.neoFormVersion", "20240808.144430",
+            "--version", $"neoforge-{GameInstaller.NeoForgeVersion}",
+            "--fml.forgeVersion", GameInstaller.NeoForgeVersion,
+            "--fml.fmlVersion", GameInstaller.NeoForgeFmlVersion,
+            "--fml.mcVersion", GameInstaller.McVersion,
+            "--fml.neoForgeVersion", GameInstaller.NeoForgeVersion,
+            "--fml.neoFormVersion", GameInstaller.NeoFormVersion,
             "--fml.forgeGroup", "net.neoforged",
-            "--fml.mcpVersion", "20240808.144430",
+            "--fml.mcpVersion", GameInstaller.NeoFormVersion,
             "--fml.mcGroup", "net.minecraft",
             "--assetsDir", Path.Combine(gameDir, "assets"),
-            "--assetIndex", "17",
+            "--assetIndex", GameInstaller.AssetIndexId,
             "--gameDir", gameDir,
             "--username", nickname,
             "--uuid", "00000000-0000-0000-0000-000000000000",
