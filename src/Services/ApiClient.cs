@@ -91,7 +91,7 @@ public class ApiClient
                     m.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "",
                     m.TryGetProperty("version", out var v) ? v.GetString() ?? "" : "",
                     m.TryGetProperty("required", out var r) && r.GetBoolean(),
-                    m.TryGetProperty("file", out var fel) ? fel.GetString() ?? "" : ""))
+                    m.TryGetProperty("file", out var f) ? f.GetString() ?? "" : ""))
                 .Where(m => !string.IsNullOrEmpty(m.File))
                 .ToList();
         }

@@ -6,7 +6,7 @@ namespace ValnoZo.Services;
 public static class AuthStore
 {
     private static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".priradexland");
-    private static readonly string Path_ = Path.Combine(Dir, "auth.json");
+    private static readonly string FilePath = Path.Combine(Dir, "auth.json");
 
     public static string? Token { get; set; }
     public static string? Nickname { get; set; }
@@ -21,8 +21,8 @@ public static class AuthStore
     {
         try
         {
-            if (!File.Exists(Path_)) return;
-            using var doc = JsonDocument.Parse(File.ReadAllText(Path_));
+            if (!File.Exists(FilePath)) return;
+            using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
             Token = doc.RootElement.GetProperty("token").GetString();
             Nickname = doc.RootElement.GetProperty("nickname").GetString();
         }
@@ -37,7 +37,7 @@ public static class AuthStore
         try
         {
             Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path_, JsonSerializer.Serialize(new { token = Token, nickname = Nickname }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(new { token = Token, nickname = Nickname }));
         }
         catch { }
     }
@@ -50,6 +50,6 @@ public static class AuthStore
     {
         Token = null;
         Nickname = null;
-        try { if (File.Exists(Path_)) File.Delete(Path_); } catch { }
+        try { if (File.Exists(FilePath)) File.Delete(FilePath); } catch { }
     }
 }

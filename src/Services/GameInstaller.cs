@@ -35,9 +35,9 @@ public static class GameInstaller
         string libs = Path.Combine(gameDir, "libraries");
         string neo = Path.Combine(gameDir, "versions", $"neoforge-{NeoForgeVersion}");
         string jar = Path.Combine(libs, "net", "minecraft", "client", $"{McVersion}-{NeoFormVersion}", $"client-{McVersion}-{NeoFormVersion}-srg.jar");
-        string nforgeClient = Path.Combine(libs, "net", "neoforged", "neoforge", NeoForgeVersion, $"neoforge-{NeoForgeVersion}-client.jar");
+        string neoForgeClient = Path.Combine(libs, "net", "neoforged", "neoforge", NeoForgeVersion, $"neoforge-{NeoForgeVersion}-client.jar");
         return Directory.Exists(libs) && Directory.Exists(neo)
-            && File.Exists(jar) && File.Exists(nforgeClient);
+            && File.Exists(jar) && File.Exists(neoForgeClient);
     }
 
     public static string ClasspathFile(string gameDir) => Path.Combine(gameDir, "libraries", "classpath.txt");

@@ -37,13 +37,13 @@ public static class GameLauncher
         if (!File.Exists(GameInstaller.ClasspathFile(gameDir)))
             GameInstaller.RebuildClasspath(gameDir);
         // Paths that no longer exist on disk are silently dropped rather than failing the launch.
-        var modulePath = File.ReadAllLines(GameInstaller.ClasspathFile(gameDir))
+        var classpath = File.ReadAllLines(GameInstaller.ClasspathFile(gameDir))
             .Where(p => File.Exists(p)).ToList();
 
         // Resolves a Maven-style library path (dots in the group become folders) and throws a
         // localized error naming the jar if it is absent, so a missing module fails before Java
         // starts.
-        string Mp(string grp, string art, string ver, string file)
+        string ModuleJar(string grp, string art, string ver, string file)
         {
             var path = Path.Combine(libsDir, grp.Replace('.', '/'), art, ver, file);
             if (!File.Exists(path))
@@ -55,18 +55,18 @@ public static class GameLauncher
         var sep = OperatingSystem.IsWindows() ? ";" : ":";
 
         // Модульные библиотеки NeoForge = module-path (-p ...)
-        var mpParts = new[]
+        var moduleJars = new[]
         {
-            Mp("cpw.mods", "bootstraplauncher", "2.0.2", "bootstraplauncher-2.0.2.jar"),
-            Mp("cpw.mods", "securejarhandler", "3.0.8", "securejarhandler-3.0.8.jar"),
-            Mp("org.ow2.asm", "asm-commons", "9.10.1", "asm-commons-9.10.1.jar"),
-            Mp("org.ow2.asm", "asm-util", "9.10.1", "asm-util-9.10.1.jar"),
-            Mp("org.ow2.asm", "asm-analysis", "9.10.1", "asm-analysis-9.10.1.jar"),
-            Mp("org.ow2.asm", "asm-tree", "9.10.1", "asm-tree-9.10.1.jar"),
-            Mp("org.ow2.asm", "asm", "9.10.1", "asm-9.10.1.jar"),
-            Mp("net.neoforged", "JarJarFileSystems", "0.4.1", "JarJarFileSystems-0.4.1.jar"),
+            ModuleJar("cpw.mods", "bootstraplauncher", "2.0.2", "bootstraplauncher-2.0.2.jar"),
+            ModuleJar("cpw.mods", "securejarhandler", "3.0.8", "securejarhandler-3.0.8.jar"),
+            ModuleJar("org.ow2.asm", "asm-commons", "9.10.1", "asm-commons-9.10.1.jar"),
+            ModuleJar("org.ow2.asm", "asm-util", "9.10.1", "asm-util-9.10.1.jar"),
+            ModuleJar("org.ow2.asm", "asm-analysis", "9.10.1", "asm-analysis-9.10.1.jar"),
+            ModuleJar("org.ow2.asm", "asm-tree", "9.10.1", "asm-tree-9.10.1.jar"),
+            ModuleJar("org.ow2.asm", "asm", "9.10.1", "asm-9.10.1.jar"),
+            ModuleJar("net.neoforged", "JarJarFileSystems", "0.4.1", "JarJarFileSystems-0.4.1.jar"),
         };
-        var modulePathStr = string.Join(sep, mpParts);
+        var modulePath = string.Join(sep, moduleJars);
 
         var jvmArgs = new List<string>
         {
@@ -120,7 +120,7 @@ public static class GameLauncher
             "--add-opens", "java.base/java.lang.invoke=cpw.mods.securejarhandler",
             "--add-exports", "java.base/sun.security.util=cpw.mods.securejarhandler",
             "--add-exports", "jdk.naming.dns/com.sun.jndi.dns=java.naming",
-            "-p", modulePathStr,
+            "-p", modulePath,
             "cpw.mods.bootstraplauncher.BootstrapLauncher",
 
             "--launchTarget", "forgeclient",

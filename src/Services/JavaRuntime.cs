@@ -23,9 +23,9 @@ public static class JavaRuntime
     public static string? FindInstalled()
     {
         var candidates = new List<string>();
-        var jh = Environment.GetEnvironmentVariable("JAVA_HOME");
-        if (!string.IsNullOrEmpty(jh))
-            candidates.Add(Path.Combine(jh, "bin", JavaExe));
+        var javaHome = Environment.GetEnvironmentVariable("JAVA_HOME");
+        if (!string.IsNullOrEmpty(javaHome))
+            candidates.Add(Path.Combine(javaHome, "bin", JavaExe));
 
         if (OperatingSystem.IsMacOS())
         {

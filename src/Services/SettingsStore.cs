@@ -24,15 +24,15 @@ public static class SettingsStore
     /// </summary>
     private static readonly string Dir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".priradexland");
-    private static readonly string Path_ = Path.Combine(Dir, "settings.json");
+    private static readonly string FilePath = Path.Combine(Dir, "settings.json");
 
     public static GameSettings Load()
     {
         try
         {
             // A missing, unreadable or unparsable file, or JSON null, all fall back to defaults.
-            if (File.Exists(Path_))
-                return JsonSerializer.Deserialize<GameSettings>(File.ReadAllText(Path_)) ?? new GameSettings();
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<GameSettings>(File.ReadAllText(FilePath)) ?? new GameSettings();
         }
         catch { /* битый файл настроек — возьмём дефолт */ }
         return new GameSettings();
@@ -45,7 +45,7 @@ public static class SettingsStore
             Directory.CreateDirectory(Dir);
             // The whole file is rewritten each save; failures are swallowed, so the caller cannot
             // tell whether it was stored.
-            File.WriteAllText(Path_, JsonSerializer.Serialize(settings));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(settings));
         }
         catch { /* не смогли сохранить — не критично */ }
     }
