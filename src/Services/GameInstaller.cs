@@ -193,9 +193,7 @@ public static class GameInstaller
         string neoJson = await File.ReadAllTextAsync(neoJsonPath);
         using (var doc = JsonDocument.Parse(neoJson, DocOpts))
         {
-            var extraClasspath = new List<string>();
-            AddLibraries(doc.RootElement.GetProperty("libraries"), GetOs(), GetArch(), libsDir, new List<(string url, string path)>(), extraClasspath);
-            classpath.AddRange(extraClasspath);
+            AddLibraries(doc.RootElement.GetProperty("libraries"), os, arch, libsDir, new List<(string url, string path)>(), classpath);
         }
 
         classpath = classpath.Distinct().Where(File.Exists).ToList();

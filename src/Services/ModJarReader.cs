@@ -54,7 +54,6 @@ public static class ModJarReader
     private static ModEntry ParseModsToml(string toml, string fileName, string manifestVersion)
     {
         var name = ""; var version = ""; var desc = ""; var authors = "";
-        var required = false;
 
         var blocks = SplitBlocks(toml);
         var mainModId = "";
@@ -72,7 +71,7 @@ public static class ModJarReader
         if (string.IsNullOrEmpty(name)) name = StripExtension(fileName);
 
         // Обязательный мод — TownsCreate (по modId или имени файла).
-        required = mainModId.Equals("townscreate", StringComparison.OrdinalIgnoreCase)
+        var required = mainModId.Equals("townscreate", StringComparison.OrdinalIgnoreCase)
                    || fileName.Contains("townscreate", StringComparison.OrdinalIgnoreCase);
 
         return new ModEntry
